@@ -154,7 +154,7 @@ namespace Infrastructure
         /// PAN ending in "000" is treated as 16 digits plus padding, so digits 13 to 16 are shown.
         /// Other lengths come back unmasked, and null throws.
         /// </summary>
-        public static string GetMasked(string pan)
+        public static string GetMasked(this string pan)
         {
             if (pan.Length == 16)
             {
@@ -178,7 +178,7 @@ namespace Infrastructure
         /// <summary>
         /// Lowercase hex, two characters per byte, for example {0xAB, 0x01} gives "ab01".
         /// </summary>
-        internal static string hexString(byte[] b)
+        internal static string hexString(this byte[] b)
         {
             StringBuilder hex = new StringBuilder(b.Length * 2);
             for (int i = 0; i < b.Length; i++)
