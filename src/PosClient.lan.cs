@@ -492,6 +492,7 @@ namespace Telbebex.Pc2Pos
                     req1[reqLength++] = 0x03;
                 }
                 System.Array.Copy(req1, 1, lrcValidat, 0, req1.Length - 2);
+                req1[reqLength] = global::Infrastructure.Utility.GetLRC(lrcValidat);
                 _logHelper.ErrorFormat("8888");
             }
             else

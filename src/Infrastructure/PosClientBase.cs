@@ -143,9 +143,9 @@ namespace Telbebex.Pc2Pos.Infrastructure
         }
 
         /// <summary>
-        /// Initializes the serial transport. The config file is created and log4net is configured
-        /// only when the log4net repository already reports itself as configured; otherwise that
-        /// step is skipped entirely. Returns false if that step or client creation fails.
+        /// Initializes the serial transport. While log4net is not yet configured, the config file is
+        /// written from the template when absent and log4net is configured from it. Returns false
+        /// if that step or client creation fails.
         /// </summary>
         public bool Init(AccountType accountType, ClientLanguage language, string comPort)
         {
@@ -155,7 +155,7 @@ namespace Telbebex.Pc2Pos.Infrastructure
 
                 try
                 {
-                    if (log4net.LogManager.GetRepository().Configured)
+                    if (!log4net.LogManager.GetRepository().Configured)
                     {
                         FileInfo configFileInfo =
                             new FileInfo(Common._MainConfigPath);
@@ -219,7 +219,7 @@ namespace Telbebex.Pc2Pos.Infrastructure
 
                 try
                 {
-                    if (log4net.LogManager.GetRepository().Configured)
+                    if (!log4net.LogManager.GetRepository().Configured)
                     {
                         FileInfo configFileInfo =
                             new FileInfo(Common._MainConfigPath);
