@@ -102,14 +102,16 @@ namespace Telbebex.Pc2Pos.Tests
             Assert.Equal("1000", payment.Result.PaidAmount);
         }
 
-        [Fact]
-        public void SendAmount_OverTheBalance_IsDeclined()
+        [Theory]
+        [InlineData("60000", "51", "Insufficient Funds")]
+        [InlineData("02000", "92", "Different Amounts")]
+        public void SendAmount_DeclinedOrPaidAnotherAmount_IsNotSuccessful(string amount, string code, string description)
         {
-            Payment payment = Pay("60000");
+            Payment payment = Pay(amount);
 
             Assert.False(payment.Result.IsSuccessful);
-            Assert.Equal("51", payment.Result.ResponseCode);
-            Assert.Equal("Insufficient Funds", payment.Result.ResponseDescription);
+            Assert.Equal(code, payment.Result.ResponseCode);
+            Assert.Equal(description, payment.Result.ResponseDescription);
         }
 
         [Theory]
