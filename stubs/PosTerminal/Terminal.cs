@@ -74,7 +74,7 @@ namespace PosTerminal
 
                 byte[] request = Receive();
                 if (request == null || request[0] != Stx)
-                    return Say(3, "the library ended the transaction (EOT) instead of sending an amount");
+                    return Say(3, "the library ended the transaction instead of sending an amount");
                 LrcValid = request.Length > 43 && request[3] == 0x91 && request[request.Length - 1] == Lrc(request);
                 if (!LrcValid)
                 {
