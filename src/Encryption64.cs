@@ -51,14 +51,15 @@ namespace Telbebex.Pc2Pos
               des.Key = rgbKey;
               des.IV = rgbIV;
               byte[] inputByteArray = Convert.FromBase64String(stringToDecrypt);
-              CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(),
-              CryptoStreamMode.Write);
+              using (CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(),
+              CryptoStreamMode.Write))
+              {
+                  cs.Write(inputByteArray, 0, inputByteArray.Length);
+                  cs.FlushFinalBlock();
 
-              cs.Write(inputByteArray, 0, inputByteArray.Length);
-              cs.FlushFinalBlock();
-
-              Encoding encoding = Encoding.UTF8;
-              return encoding.GetString(ms.ToArray());
+                  Encoding encoding = Encoding.UTF8;
+                  return encoding.GetString(ms.ToArray());
+              }
           }
           catch (Exception)
           {

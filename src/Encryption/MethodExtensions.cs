@@ -1,4 +1,5 @@
 using Telbebex.Pc2Pos.Encryption;
+using System.Configuration;
 using System.Web;
 
 namespace Telbebex.Pc2Pos.Encryption
@@ -6,11 +7,20 @@ namespace Telbebex.Pc2Pos.Encryption
    public static class MethodExtensions
    {
        public const string _Key = "PLACEHOLDER_ENCRYPTION_KEY";
+
+       /// <summary>
+       /// The host's app.config EncryptionKey, else the built-in _Key.
+       /// </summary>
+       private static string Key
+       {
+           get { return ConfigurationManager.AppSettings["EncryptionKey"] ?? _Key; }
+       }
+
        public static string Encrypt(object data)
        {
            try
            {
-               return Encryption64.Encrypt(data.ToString(), _Key);
+               return Encryption64.Encrypt(data.ToString(), Key);
 
            }
            catch
@@ -23,7 +33,7 @@ namespace Telbebex.Pc2Pos.Encryption
        {
            try
            {
-               return Encryption64.Decrypt(data, _Key);
+               return Encryption64.Decrypt(data, Key);
 
            }
            catch

@@ -23,6 +23,8 @@ namespace Telbebex.Pc2Pos.Tests
             Assert.NotEqual("123456", cipher);
             Assert.Equal("123456", MethodExtensions.Decrypt(cipher));
             Assert.Null(MethodExtensions.Decrypt("not a cipher"));
+            // The key comes from the host's EncryptionKey setting, not the built-in one.
+            Assert.NotEqual("123456", Encryption64.Decrypt(cipher, MethodExtensions._Key));
         }
     }
 }
