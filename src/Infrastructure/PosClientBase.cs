@@ -307,23 +307,14 @@ namespace Telbebex.Pc2Pos.Infrastructure
 
 
         /// <summary>
-        /// Disposes only the active transport; a client of the other type, if it exists, is left
-        /// undisposed.
+        /// Disposes every transport that exists, the serial and the network client alike.
         /// </summary>
         public void Dispose()
         {
-            if (_MediaType == MediaType.COM)
-            {
-                if (_posClientRs232 == null)
-                    return;
+            if (_posClientRs232 != null)
                 _posClientRs232.Dispose();
-            }
-            else if (_MediaType == MediaType.Network)
-            {
-                if (_posClientLan == null)
-                    return;
+            if (_posClientLan != null)
                 _posClientLan.Dispose();
-            }
         }
 
         /// <summary>
@@ -363,22 +354,22 @@ namespace Telbebex.Pc2Pos.Infrastructure
         #region Private Methods
 
         /// <summary>
-        /// Subscribes this object's event fields at their current values. Handlers the COM client
-        /// adds after this point are not what the transport raises.
+        /// Forwards the transports' events to this object's events, so handlers the COM client
+        /// adds before or after Init are raised.
         /// </summary>
         internal bool PosClientInitialize()
         {
             if (_posClientRs232 != null)
             {
-                _posClientRs232.CardSwiped += CardSwiped;
-                _posClientRs232.ErrorReceived += ErrorReceived;
-                _posClientRs232.PosResultReceived += PosResultReceived;
+                _posClientRs232.CardSwiped += (sender, e) => { if (CardSwiped != null) CardSwiped(sender, e); };
+                _posClientRs232.ErrorReceived += (sender, e) => { if (ErrorReceived != null) ErrorReceived(sender, e); };
+                _posClientRs232.PosResultReceived += (sender, e) => { if (PosResultReceived != null) PosResultReceived(sender, e); };
             }
             if (_posClientLan != null)
             {
-                _posClientLan.CardSwiped += CardSwiped;
-                _posClientLan.ErrorReceived += ErrorReceived;
-                _posClientLan.PosResultReceived += PosResultReceived;
+                _posClientLan.CardSwiped += (sender, e) => { if (CardSwiped != null) CardSwiped(sender, e); };
+                _posClientLan.ErrorReceived += (sender, e) => { if (ErrorReceived != null) ErrorReceived(sender, e); };
+                _posClientLan.PosResultReceived += (sender, e) => { if (PosResultReceived != null) PosResultReceived(sender, e); };
             }
             return true;
         }
