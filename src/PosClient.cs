@@ -101,7 +101,7 @@ namespace Telbebex.Pc2Pos
         }
         private int port;
 
-        private static string _authorizationId;
+        private string _authorizationId;
         private static int _MinimumAmount;
 
         private SerialPort _Port;
@@ -196,7 +196,8 @@ namespace Telbebex.Pc2Pos
         }
         /// <summary>
         /// Validates the print list, then the amount and authorization id, and sends the 0x91
-        /// frame. It returns false on any rejection, after an error has already been raised.
+        /// frame. It returns false on any rejection, after an error has already been raised, and
+        /// when the frame cannot be written.
         /// </summary>
         internal bool SendAmount(string amount, string authorizationId, List<PrintItemResult> printList, int timeout)
         {
@@ -315,7 +316,7 @@ namespace Telbebex.Pc2Pos
                 _posResultEventArgs = CreateErrorPosResultEventArgs("96");
                 if (printList.Count > 9)
                 {
-                    _logHelper.ErrorFormat(@"BlockingTransaction printList Error.  Txn Guid: {0} . PrintList has more than 10 Item/Value: {1}", Transaction.TransactionUniqueId, printList.Count);
+                    _logHelper.ErrorFormat(@"BlockingTransaction printList Error.  Txn Guid: {0} . PrintList has more than 10 Item/Value: {1}", Transaction == null ? Guid.Empty : Transaction.TransactionUniqueId, printList.Count);
                     SendMsg(MessageState.MsgNak);
                     RaiseErrorRecieved("27");
                     _additionalDataError = true;
@@ -326,7 +327,7 @@ namespace Telbebex.Pc2Pos
                 {
                     if (item.Item.Length > 25 || item.Value.Length > 25)
                     {
-                        _logHelper.ErrorFormat(@"BlockingTransaction printList Error.  Txn Guid: {0} . Item/Value has more than 15 character.Item: {1} -- Value: {2} ", Transaction.TransactionUniqueId, item.Item, item.Value);
+                        _logHelper.ErrorFormat(@"BlockingTransaction printList Error.  Txn Guid: {0} . Item/Value has more than 15 character.Item: {1} -- Value: {2} ", Transaction == null ? Guid.Empty : Transaction.TransactionUniqueId, item.Item, item.Value);
                         SendMsg(MessageState.MsgNak);
 
                         RaiseErrorRecieved("27");
@@ -337,7 +338,7 @@ namespace Telbebex.Pc2Pos
                     printcount += item.Item.Length + item.Value.Length;
                     if (printcount > 350)
                     {
-                        _logHelper.ErrorFormat(@"BlockingTransaction printList Error.  Txn Guid: {0} . PrintList Length More than 350: {1}", Transaction.TransactionUniqueId, printList.ToString().Length);
+                        _logHelper.ErrorFormat(@"BlockingTransaction printList Error.  Txn Guid: {0} . PrintList Length More than 350: {1}", Transaction == null ? Guid.Empty : Transaction.TransactionUniqueId, printList.ToString().Length);
                         SendMsg(MessageState.MsgNak);
                         RaiseErrorRecieved("27");
                         _additionalDataError = true;
@@ -476,6 +477,7 @@ namespace Telbebex.Pc2Pos
                     // Each swipe replaces Transaction and takes the authorization id given to the
                     // constructor. SendAmount later requires the same id.
                     Transaction = new TransactionParameters(_authorizationId);
+                    _additionalDataError = false;
                     Transaction.PAN = pan;
                     Transaction.TerminalId = terminalId;
 
@@ -731,6 +733,7 @@ namespace Telbebex.Pc2Pos
             catch (Exception ex)
             {
                 _logHelper.ErrorFormat(@"Method : SendMessage0x91 : Error occured in Writing port. Txn Guid: ""{0}"",{1}message: ""{2}""", Transaction.TransactionUniqueId, Environment.NewLine, ex.InnerException);
+                throw;
             }
         }
 
@@ -779,7 +782,7 @@ namespace Telbebex.Pc2Pos
                     Transaction.TraceNumber = traceNumber;
                     Transaction.SerialId = serialId;
                     Transaction.TerminalId = terminalID;
-                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd hh:mm:ss");
+                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:ss");
                     _logHelper.DebugFormat(@"ReceiveMessage0x92 After Call, Txn Guid: ""{0}"",{1}PAN: ""{2}"",{3}AuthorizationId: ""{4}""{5}RawData: ""{6}""", Transaction.TransactionUniqueId, Environment.NewLine, Utility.GetMasked(pan), Environment.NewLine, Transaction.AuthorizationId, Environment.NewLine, msg.hexString());
                     _logHelper.InfoFormat(@"Message0x92 Received. Txn Guid: ""{0}"",{1}message : ""{2}"",{3}PaidAmount: ""{4}"",{5}PAN: ""{6}"",{7}ResponseCode: ""{8}"",{9}ResponseMsg: ""{10}"",{11}TraceNumber: ""{12}"",{13}SerialId: ""{14}"",{15}TerminalId: ""{16}""", Transaction.TransactionUniqueId, Environment.NewLine, msg.hexString(), Environment.NewLine, Transaction.PaidAmount, Environment.NewLine, Utility.GetMasked(pan), Environment.NewLine, responseCode, Environment.NewLine, responseMessage, Environment.NewLine, Transaction.TraceNumber,
                         Environment.NewLine, Transaction.SerialId, Environment.NewLine, Transaction.TerminalId);
@@ -821,21 +824,23 @@ namespace Telbebex.Pc2Pos
 
         /// <summary>
         /// Ends the exchange: sends EOT, stops the timer, reports the code and disposes the port.
-        /// PortName must be set again before another transaction.
+        /// PortName must be set again before another transaction. Before any swipe the ids are "0".
         /// </summary>
         private void RaiseErrorRecieved(string responseCode)
         {
 
             SendMsg(MessageState.MsgEOT);
             UnSetTimer();
+            var authId = Transaction == null ? "0" : Transaction.AuthorizationId;
+            var termId = Transaction == null ? "0" : Transaction.TerminalId;
             if (ErrorReceived != null && !_isBlockingTransaction)
-                ErrorReceived(this, new ErrorReceivedEventArgs(Transaction.AuthorizationId, responseCode, Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount), Transaction.TerminalId));
+                ErrorReceived(this, new ErrorReceivedEventArgs(authId, responseCode, Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount), termId));
             else if (_isBlockingTransaction)
             {
-                var ss = new TransactionParameters(Transaction.AuthorizationId);
+                var ss = new TransactionParameters(authId);
                 ss.ResponseCode = responseCode;
                 ss.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
-                ss.TerminalId = Transaction.TerminalId;
+                ss.TerminalId = termId;
                 _posResultEventArgs = new PosResultEventArgs(false, ss);
             }
             Dispose();
@@ -931,9 +936,8 @@ namespace Telbebex.Pc2Pos
 
         /// <summary>
         /// Joins the amounts with commas. With more than one entry, the last must be the total of
-        /// the others: half the overall sum must equal it. Example: 300,700,1000 sums to 2000, and
-        /// 2000/2=1000 passes. Integer division also lets 301,700,1000 pass (2001/2=1000). A single
-        /// amount is not checked here.
+        /// the others: the overall sum must be twice it. Example: 300,700,1000 sums to 2000, twice
+        /// 1000, and passes; 301,700,1000 does not. A single amount is not checked here.
         /// </summary>
         private bool AmountValidation(List<string> amount, out string amn)
         {
@@ -946,7 +950,7 @@ namespace Telbebex.Pc2Pos
                     amount.ForEach(x => sum += int.Parse(x));
                     // The sum is an int, so very large amounts overflow. Non-numeric entries throw
                     // into the catch below.
-                    if (sum / 2 != int.Parse(amount[amount.Count-1]))
+                    if (sum != 2 * int.Parse(amount[amount.Count-1]))
                     {
                         System.Windows.Forms.MessageBox.Show("Sum value is wrong");
                         return false;
