@@ -97,7 +97,7 @@ namespace Telbebex.Pc2Pos
         internal PosClientLan(Int32 port, string IP, string auth)
         {
             if (port < 0 || port.ToString().Length < 4 || string.IsNullOrEmpty(IP))
-                return;
+                throw new ArgumentException("Port or IP is wrong.");
 
             bool flagIp = false;
             var host = Dns.Resolve(Dns.GetHostName());
@@ -112,7 +112,7 @@ namespace Telbebex.Pc2Pos
             {
                 _logHelper.ErrorFormat("Method : PosClientLan . Error occured. message: \"{0}\"",
                                     "IP is wrong.");
-                return;
+                throw new ArgumentException("IP is wrong.");
             }
 
             ListenPort = port;
@@ -263,7 +263,7 @@ namespace Telbebex.Pc2Pos
                 if (printList.Count > 9)
                 {
                     _logHelper.ErrorFormat("BlockingTransaction printList Error.  Txn Guid: {0} . PrintList has more than 10 Item/Value: {1}",
-                                    Transaction.TransactionUniqueId,
+                                    (Transaction == null) ? Guid.Empty : Transaction.TransactionUniqueId,
                                     printList.Count);
                     SendMsg(MessageState.MsgNak);
                     RaiseErrorRecieved("27");
@@ -277,7 +277,7 @@ namespace Telbebex.Pc2Pos
                     if (printData.Item.Length > 25 || printData.Value.Length > 25)
                     {
                         _logHelper.ErrorFormat("BlockingTransaction printList Error.  Txn Guid: {0} . Item/Value has more than 15 character.Item: {1} -- Value: {2} ",
-                                      Transaction.TransactionUniqueId,
+                                      (Transaction == null) ? Guid.Empty : Transaction.TransactionUniqueId,
                                       printData.Item,
                                       printData.Value);
                         SendMsg(MessageState.MsgNak);
@@ -290,7 +290,7 @@ namespace Telbebex.Pc2Pos
                     if (printListLength > 350)
                     {
                         _logHelper.ErrorFormat("BlockingTransaction printList Error.  Txn Guid: {0} . PrintList Length More than 350: {1}",
-                                      Transaction.TransactionUniqueId,
+                                      (Transaction == null) ? Guid.Empty : Transaction.TransactionUniqueId,
                                       printList.ToString().Length);
                         SendMsg(MessageState.MsgNak);
                         RaiseErrorRecieved("27");
@@ -382,6 +382,7 @@ namespace Telbebex.Pc2Pos
                         TerminalId = TerminalId
 
                     };
+                    _additionalDataError = false;
                     if (CardSwiped != null && !_isBlockingTransaction)
                     {
                         _logHelper.InfoFormat("Card Swiped, Txn Guid: \"{0}\",{1}PAN: \"{2}\",{3}AuthorizationId: \"{4}\",{5}TerminalID: \"{6}\".",
@@ -611,6 +612,7 @@ namespace Telbebex.Pc2Pos
                 _logHelper.ErrorFormat("Method : SendMessage0x91 : Error occured in Writing port. Txn Guid: \"{0}\",{1}message: \"{2}\"",
                      Transaction.TransactionUniqueId, Environment.NewLine,
                      ex.InnerException);
+                throw;
             }
         }
         #endregion
@@ -663,7 +665,7 @@ namespace Telbebex.Pc2Pos
                     Transaction.TraceNumber = strTraceNo;
                     Transaction.SerialId = strSerialId;
                     Transaction.TerminalId = strTerminalId;
-                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd hh:mm:ss");
+                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:ss");
                     _logHelper.DebugFormat("ReceiveMessage0x92 After Call, Txn Guid: \"{0}\",{1}PAN: \"{2}\",{3}AuthorizationId: \"{4}\"{5}RawData: \"{6}\"",
                                             Transaction.TransactionUniqueId, Environment.NewLine,
                                             PAN.GetMasked(), Environment.NewLine,
@@ -765,7 +767,7 @@ namespace Telbebex.Pc2Pos
                 {
                     int sum = 0;
                     amount.ForEach(x => sum += int.Parse(x));
-                    if (sum / 2 != int.Parse(amount[amount.Count - 1]))
+                    if (sum != 2 * int.Parse(amount[amount.Count - 1]))
                     {
                         return false;
                     }
@@ -865,18 +867,20 @@ namespace Telbebex.Pc2Pos
         {
             SendMsg(MessageState.MsgEOT);
             UnSetTimer();
+            var authIdTemp = (Transaction == null) ? "0" : Transaction.AuthorizationId;
+            var terminalIdTemp = (Transaction == null) ? "0" : Transaction.TerminalId;
             if (ErrorReceived != null && !_isBlockingTransaction)
                 ErrorReceived(this,
-                                new ErrorReceivedEventArgs(Transaction.AuthorizationId,
+                                new ErrorReceivedEventArgs(authIdTemp,
                                                             responseCode,
                                                             Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount),
-                                                            Transaction.TerminalId));
+                                                            terminalIdTemp));
             else if (_isBlockingTransaction)
             {
-                TransactionParameters t = new TransactionParameters(Transaction.AuthorizationId);
+                TransactionParameters t = new TransactionParameters(authIdTemp);
                 t.ResponseCode = responseCode;
                 t.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
-                t.TerminalId = Transaction.TerminalId;
+                t.TerminalId = terminalIdTemp;
                 _posResultEventArgs = new PosResultEventArgs(false, t);
             }
             Dispose();
@@ -932,6 +936,8 @@ namespace Telbebex.Pc2Pos
                 {
                     _logHelper.ErrorFormat("Method : StartListenings Error occured : {0}",
                                             ex.Message);
+                    listener.Close();
+                    listener = null;
                     return false;
                 }
             }
@@ -998,6 +1004,7 @@ namespace Telbebex.Pc2Pos
             }
             if (bytesRead == 0)
             {
+                handler.Close();
                 ContinueListening();
             }
             else
@@ -1009,12 +1016,12 @@ namespace Telbebex.Pc2Pos
                     _logHelper.DebugFormat("Method : DataReceivedHandler.{0}RawMsg: \"{1}\"",
                                                         Environment.NewLine, global::Infrastructure.Utility.hexString(state.Buffer));
 
+                    Byte[] tempBytes = new Byte[bytesRead];
+                    Array.Copy(state.Buffer, tempBytes, bytesRead);
+
                     if (state.Buffer[0] != 0x04)
                         handler.BeginReceive(state.Buffer, 0, 1024, 0,
                         new AsyncCallback(ReadCallback), state);
-
-                    Byte[] tempBytes = new Byte[bytesRead];
-                    Array.Copy(state.Buffer, tempBytes, bytesRead);
 
                     if (bytesRead == 1)
                     {
@@ -1104,7 +1111,7 @@ namespace Telbebex.Pc2Pos
         private void SendCallback(IAsyncResult ar)
         {
             // Retrieve the socket from the state object.
-            handler = (Socket)ar.AsyncState;
+            Socket handler = (Socket)ar.AsyncState;
 
             try
             {
