@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -39,25 +41,39 @@ namespace Telbebex.Pc2Pos.Tests
             return Task.Run(() => started.Run());
         }
 
+        private static List<PrintItemResult> PrintItems(int count)
+        {
+            return Enumerable.Range(0, count)
+                .Select(i => new PrintItemResult("Item", i.ToString(), Alignment.Right, ReceiptType.Customer)).ToList();
+        }
+
         /// <summary>
-        /// Events first, then network Init and WaitForPos; CardSwiped answers with SendAmount.
+        /// Events first (or right after Init), then network Init and WaitForPos; CardSwiped answers
+        /// with SendAmount.
         /// </summary>
         private static Payment Pay(string amounts, List<PrintItemResult> printList = null, long balance = 50000,
-            bool cancel = false, string authorizationId = null)
+            bool cancel = false, string authorizationId = null, bool subscribeAfterInit = false)
         {
             int port = _port++;
             Payment payment = new Payment();
             ManualResetEventSlim done = new ManualResetEventSlim();
             PosClientBase client = new PosClientBase();
-            client.CardSwiped += (sender, e) =>
+            Action subscribe = () =>
             {
-                payment.Swiped = e;
-                client.SendAmount(amounts.Split(',').ToList(), authorizationId ?? e.AuthorizationId, printList, 10);
+                client.CardSwiped += (sender, e) =>
+                {
+                    payment.Swiped = e;
+                    client.SendAmount(amounts.Split(',').ToList(), authorizationId ?? e.AuthorizationId, printList, 10);
+                };
+                client.ErrorReceived += (sender, e) => { payment.Error = e; done.Set(); };
+                client.PosResultReceived += (sender, e) => { payment.Result = e; done.Set(); };
             };
-            client.ErrorReceived += (sender, e) => { payment.Error = e; done.Set(); };
-            client.PosResultReceived += (sender, e) => { payment.Result = e; done.Set(); };
 
+            if (!subscribeAfterInit)
+                subscribe();
             Assert.True(client.Init(AccountType.Single, ClientLanguage.English, port, Ip));
+            if (subscribeAfterInit)
+                subscribe();
             Task<int> terminal = StartTerminal(port, balance, cancel, out payment.Terminal);
             Assert.True(client.WaitForPos(10));
             Assert.True(done.Wait(20000));
@@ -88,6 +104,18 @@ namespace Telbebex.Pc2Pos.Tests
             Assert.Equal(Pan, payment.Result.ReturnPAN);
             Assert.Matches("^[0-9]{6}$", payment.Result.TraceNumber);
             Assert.Equal(payment.Swiped.AuthorizationId, payment.Result.AuthorizationId);
+            // The date of the transaction, on the 24-hour clock.
+            Assert.InRange(DateTime.ParseExact(payment.Result.TxnDate, "yyyy/MM/dd HH:mm:ss", CultureInfo.CurrentCulture),
+                DateTime.Now.AddMinutes(-1), DateTime.Now);
+        }
+
+        [Fact]
+        public void Events_SubscribedAfterInit_AreRaised()
+        {
+            Payment payment = Pay("2000", subscribeAfterInit: true);
+
+            Assert.Equal(Pan, payment.Swiped.CardNumber);
+            Assert.Equal("00", payment.Result.ResponseCode);
         }
 
         [Fact]
@@ -121,9 +149,7 @@ namespace Telbebex.Pc2Pos.Tests
         [InlineData("2000", null, 0, true, "98")]
         public void SendAmount_ReportsErrors(string amount, string authorizationId, int printItems, bool cancel, string code)
         {
-            List<PrintItemResult> printList = Enumerable.Range(0, printItems)
-                .Select(i => new PrintItemResult("Item", i.ToString(), Alignment.Right, ReceiptType.Customer)).ToList();
-            Payment payment = Pay(amount, printList, cancel: cancel, authorizationId: authorizationId);
+            Payment payment = Pay(amount, PrintItems(printItems), cancel: cancel, authorizationId: authorizationId);
 
             Assert.Null(payment.Result);
             Assert.Equal(code, payment.Error.ErrorCode);
@@ -151,9 +177,14 @@ namespace Telbebex.Pc2Pos.Tests
         {
             int port = _port++;
             PosClientBase client = new PosClientBase();
+            List<string> errors = new List<string>();
+            client.ErrorReceived += (sender, e) => errors.Add(e.ErrorCode);
             Assert.True(client.Init(AccountType.Single, ClientLanguage.English, port, Ip));
 
+            // Refused before any card is swiped.
+            Assert.Equal("96", client.BlockingTransaction(new List<string> { "2000" }, PrintItems(10), 10).ResponseCode);
             Assert.Equal("95", client.BlockingTransaction(new List<string> { "10" }, null, 10).ResponseCode);
+            Assert.Equal(new[] { "27", "02" }, errors);
 
             Terminal terminal;
             Task<int> run = StartTerminal(port, 50000, false, out terminal);
@@ -200,9 +231,29 @@ namespace Telbebex.Pc2Pos.Tests
         }
 
         [Fact]
+        public void NetworkInit_WithAnIpNotOfThisMachine_Fails()
+        {
+            PosClientBase client = new PosClientBase();
+
+            Assert.False(client.Init(AccountType.Single, ClientLanguage.English, _port++, "127.0.0.2"));
+            Assert.False(client.WaitForPos(1));
+        }
+
+        [Fact]
         public void SerialInit_WithAMissingPort_Fails()
         {
             Assert.False(new PosClientBase().Init(AccountType.Single, ClientLanguage.English, "COM99"));
+        }
+
+        [Fact]
+        public void SerialBlockingTransaction_WithABadPrintList_ReturnsTheError()
+        {
+            PosClient client = new PosClient("000001");
+            string error = null;
+            client.ErrorReceived += (sender, e) => error = e.ErrorCode;
+
+            Assert.Equal("96", client.BlockingTransaction(new List<string> { "2000" }, PrintItems(10), 0).ResponseCode);
+            Assert.Equal("27", error);
         }
     }
 }
