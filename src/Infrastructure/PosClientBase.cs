@@ -361,17 +361,35 @@ namespace Telbebex.Pc2Pos.Infrastructure
         {
             if (_posClientRs232 != null)
             {
-                _posClientRs232.CardSwiped += (sender, e) => { if (CardSwiped != null) CardSwiped(sender, e); };
-                _posClientRs232.ErrorReceived += (sender, e) => { if (ErrorReceived != null) ErrorReceived(sender, e); };
-                _posClientRs232.PosResultReceived += (sender, e) => { if (PosResultReceived != null) PosResultReceived(sender, e); };
+                _posClientRs232.CardSwiped += OnCardSwiped;
+                _posClientRs232.ErrorReceived += OnErrorReceived;
+                _posClientRs232.PosResultReceived += OnPosResultReceived;
             }
             if (_posClientLan != null)
             {
-                _posClientLan.CardSwiped += (sender, e) => { if (CardSwiped != null) CardSwiped(sender, e); };
-                _posClientLan.ErrorReceived += (sender, e) => { if (ErrorReceived != null) ErrorReceived(sender, e); };
-                _posClientLan.PosResultReceived += (sender, e) => { if (PosResultReceived != null) PosResultReceived(sender, e); };
+                _posClientLan.CardSwiped += OnCardSwiped;
+                _posClientLan.ErrorReceived += OnErrorReceived;
+                _posClientLan.PosResultReceived += OnPosResultReceived;
             }
             return true;
+        }
+
+        private void OnCardSwiped(object sender, CardSwipedEventArgs e)
+        {
+            if (CardSwiped != null)
+                CardSwiped(sender, e);
+        }
+
+        private void OnErrorReceived(object sender, ErrorReceivedEventArgs e)
+        {
+            if (ErrorReceived != null)
+                ErrorReceived(sender, e);
+        }
+
+        private void OnPosResultReceived(object sender, PosResultEventArgs e)
+        {
+            if (PosResultReceived != null)
+                PosResultReceived(sender, e);
         }
 
         #endregion
