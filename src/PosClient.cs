@@ -54,12 +54,12 @@ namespace Telbebex.Pc2Pos
 
                 BasicConfigurator.Configure(fileAppender);
 
-                _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+                _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
                 return _logger;
             }
             set { _logger = value; }
         }
-        private readonly string _ConfigPathValue = Telbebex.Pc2Pos.Infrastructure.Common.LogPath + "PosClientRs232.txt";
+        private readonly string _ConfigPathValue = Common.LogPath + "PosClientRs232.txt";
 
         #endregion
 
@@ -90,12 +90,12 @@ namespace Telbebex.Pc2Pos
                     }
                     if (!isPortNameExist)
                     {
-                        throw new System.IO.IOException(string.Format(@"The ""{0}"" does not exist as COM port.", value));
+                        throw new IOException(string.Format(@"The ""{0}"" does not exist as COM port.", value));
                     }
                 }
                 catch (Exception ex)
                 {
-                    throw new System.Exception(string.Format(@"Wrong COM port. Exception : ""{0}"" ", ex.InnerException));
+                    throw new Exception(string.Format(@"Wrong COM port. Exception : ""{0}"" ", ex.InnerException));
                 }
             }
         }
@@ -544,7 +544,7 @@ namespace Telbebex.Pc2Pos
                 byte[] am1 = Utility.StringToBCD(amount, true, 8);
                 byte[] am2 = new byte[8];
                 byte[] am3 = new byte[8];
-                byte[] AuthNum = System.Text.Encoding.ASCII.GetBytes(authorizationId);
+                byte[] AuthNum = Encoding.ASCII.GetBytes(authorizationId);
                 Final = new byte[1044];
                 // sendByte covers Final from index 1 onward, so the LRC input skips STX. It also
                 // includes the zero tail of the buffer beyond the real message.
@@ -602,7 +602,7 @@ namespace Telbebex.Pc2Pos
                     // "007", and 120 stays "120" because it inserts 3-3=0 zeros.
                     string pad = new StringBuilder(strl.Length * (3 - strl.Length)).Insert(0, "0", 3 - strl.Length).ToString();
                     strl = pad + strl;
-                    var strl2 = System.Text.Encoding.ASCII.GetBytes(strl);
+                    var strl2 = Encoding.ASCII.GetBytes(strl);
 
                     Array.Copy(strl2, 0, Final, messageIndex, 3);
                     messageIndex += 3;
@@ -641,7 +641,7 @@ namespace Telbebex.Pc2Pos
 
                 byte[] am2 = new byte[8];
                 byte[] am3 = new byte[8];
-                byte[] AuthNum = System.Text.Encoding.ASCII.GetBytes(authorizationId);
+                byte[] AuthNum = Encoding.ASCII.GetBytes(authorizationId);
                 Final = new byte[1044];
                 var sendByte = new byte[Final.Length - 2];
 
@@ -684,7 +684,7 @@ namespace Telbebex.Pc2Pos
                     var strl = strPrnList.Length.ToString();
                     string pad = new StringBuilder(strl.Length * (3 - strl.Length)).Insert(0, "0", 3 - strl.Length).ToString();
                     strl = pad + strl;
-                    var strl2 = System.Text.Encoding.ASCII.GetBytes(strl);
+                    var strl2 = Encoding.ASCII.GetBytes(strl);
 
                     Array.Copy(strl2, 0, Final, messageIndex, 3);
                     messageIndex += 3;
@@ -1000,7 +1000,7 @@ namespace Telbebex.Pc2Pos
             System.Diagnostics.Debug.WriteLine("ThreadID1: " + Thread.CurrentThread.ManagedThreadId);
             // The 300 ms pause lets the rest of a frame arrive, so one Read usually returns a
             // whole message and not a fragment.
-            System.Threading.Thread.Sleep(300);
+            Thread.Sleep(300);
             try
             {
                 if (Port.IsOpen)

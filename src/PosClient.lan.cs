@@ -118,7 +118,7 @@ namespace Telbebex.Pc2Pos
             ListenPort = port;
             ServerIpAddress = IP;
             _authorizationId = auth;
-            TimeoutTimer = new System.Timers.Timer();
+            TimeoutTimer = new Timer();
             TimeoutTimer.Elapsed += new ElapsedEventHandler(OnTimedEventLan);
             StartListening();
         }
@@ -357,7 +357,7 @@ namespace Telbebex.Pc2Pos
         {
             _logHelper.InfoFormat("Message0x89 Received");
             _logHelper.DebugFormat("Method : ReceiveMessage0x89 Before Call - msg: \"{0}\"",
-                                                    global::Infrastructure.Utility.hexString(msg));
+                                                    msg.hexString());
             bool ValidateResult = false;
             string PAN = string.Empty;
             string TerminalId = string.Empty;
@@ -398,12 +398,12 @@ namespace Telbebex.Pc2Pos
                 }
                 else
                 {
-                    _logHelper.InfoFormat("Method : ReceiveMessage0x89 Card Swiped, PAN is lower than 16 digits.{0} RawMsg: \"{1}\"", Environment.NewLine, global::Infrastructure.Utility.hexString(msg));
+                    _logHelper.InfoFormat("Method : ReceiveMessage0x89 Card Swiped, PAN is lower than 16 digits.{0} RawMsg: \"{1}\"", Environment.NewLine, msg.hexString());
                     SendMsg(MessageState.MsgNak);
                 }
                 return;
             }
-            _logHelper.InfoFormat("Method : ReceiveMessage0x89 Card Swiped, Validate Result: false.{0} RawMsg: \"{1}\"", Environment.NewLine, global::Infrastructure.Utility.hexString(msg));
+            _logHelper.InfoFormat("Method : ReceiveMessage0x89 Card Swiped, Validate Result: false.{0} RawMsg: \"{1}\"", Environment.NewLine, msg.hexString());
             SendMsg(MessageState.MsgNak);
         }
 
@@ -443,7 +443,7 @@ namespace Telbebex.Pc2Pos
                                     strPrnList);
             if (authAmount.Length == 1)
             {
-                reqAmount = global::Infrastructure.Utility.StringToBCD(amount, true, 8);
+                reqAmount = Utility.StringToBCD(amount, true, 8);
                 tipAmount = new Byte[8];
                 feeAmount = new Byte[8];
                 authId = System.Text.Encoding.ASCII.GetBytes(authorizationId);
@@ -452,24 +452,24 @@ namespace Telbebex.Pc2Pos
                 req1[0] = 0x02;
                 if (strPrnList == "0")
                 {
-                    Byte[] len1 = global::Infrastructure.Utility.StringToBCD("39", true, 2);
-                    System.Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] len1 = Utility.StringToBCD("39", true, 2);
+                    Array.Copy(len1, 0, req1, 1, 2);
                 }
                 else
                 {
                     reqLength = 39 + strPrnList.Length + 4;
-                    Byte[] len1 = global::Infrastructure.Utility.StringToBCD(reqLength.ToString(), true, 2);
-                    System.Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] len1 = Utility.StringToBCD(reqLength.ToString(), true, 2);
+                    Array.Copy(len1, 0, req1, 1, 2);
                 }
                 req1[3] = 0x91;
                 req1[4] = 0x00;
                 req1[5] = 0x03; //Id-msgType
                 req1[6] = 0x04; //Id-ReqAmount 04
                 req1[7] = 0x02; //lenRes
-                System.Array.Copy(reqAmount, 0, req1, 8, 8);
-                System.Array.Copy(tipAmount, 0, req1, 16, 8);
-                System.Array.Copy(feeAmount, 0, req1, 24, 8);
-                System.Array.Copy(authId, 0, req1, 35, 6);
+                Array.Copy(reqAmount, 0, req1, 8, 8);
+                Array.Copy(tipAmount, 0, req1, 16, 8);
+                Array.Copy(feeAmount, 0, req1, 24, 8);
+                Array.Copy(authId, 0, req1, 35, 6);
                 if (strPrnList == "0")
                 {
                     req1[41] = 0x00;
@@ -485,43 +485,43 @@ namespace Telbebex.Pc2Pos
                     string zeros = new System.Text.StringBuilder(prnListLength.Length * (3 - prnListLength.Length)).Insert(0, "0", 3 - prnListLength.Length).ToString();
                     prnListLength = zeros + prnListLength;
                     Byte[] prnListLen = System.Text.Encoding.ASCII.GetBytes(prnListLength);
-                    System.Array.Copy(prnListLen, 0, req1, reqLength, 3);
+                    Array.Copy(prnListLen, 0, req1, reqLength, 3);
                     reqLength = reqLength + 3;
-                    System.Array.Copy(prnListB, 0, req1, reqLength, strPrnList.Length);
+                    Array.Copy(prnListB, 0, req1, reqLength, strPrnList.Length);
                     reqLength = reqLength + strPrnList.Length;
                     req1[reqLength++] = 0x00;
                     req1[reqLength++] = 0x03;
                 }
-                System.Array.Copy(req1, 1, lrcValidat, 0, req1.Length - 2);
-                req1[reqLength] = global::Infrastructure.Utility.GetLRC(lrcValidat);
+                Array.Copy(req1, 1, lrcValidat, 0, req1.Length - 2);
+                req1[reqLength] = Utility.GetLRC(lrcValidat);
                 _logHelper.ErrorFormat("8888");
             }
             else
             {
                 //PC2POS
-                reqAmount = global::Infrastructure.Utility.StringToBCD(authAmount[0], true, 8);
-                totalAmount = global::Infrastructure.Utility.StringToBCD(authAmount[authAmount.Length - 1], true, 8);
+                reqAmount = Utility.StringToBCD(authAmount[0], true, 8);
+                totalAmount = Utility.StringToBCD(authAmount[authAmount.Length - 1], true, 8);
                 var amt = new List<string>(authAmount);
                 amt.RemoveAt(authAmount.Length - 1);
                 authAmount = amt.ToArray();
                 if (authAmount.Length > 1)
-                    amounfSign1 = global::Infrastructure.Utility.StringToBCD(authAmount[1], true, 8);
+                    amounfSign1 = Utility.StringToBCD(authAmount[1], true, 8);
                 if (authAmount.Length > 2)
-                    amounfSign2 = global::Infrastructure.Utility.StringToBCD(authAmount[2], true, 8);
+                    amounfSign2 = Utility.StringToBCD(authAmount[2], true, 8);
                 if (authAmount.Length > 3)
-                    amounfSign3 = global::Infrastructure.Utility.StringToBCD(authAmount[3], true, 8);
+                    amounfSign3 = Utility.StringToBCD(authAmount[3], true, 8);
                 if (authAmount.Length > 4)
-                    amounfSign4 = global::Infrastructure.Utility.StringToBCD(authAmount[4], true, 8);
+                    amounfSign4 = Utility.StringToBCD(authAmount[4], true, 8);
                 if (authAmount.Length > 5)
-                    amounfSign5 = global::Infrastructure.Utility.StringToBCD(authAmount[5], true, 8);
+                    amounfSign5 = Utility.StringToBCD(authAmount[5], true, 8);
                 if (authAmount.Length > 6)
-                    amounfSign6 = global::Infrastructure.Utility.StringToBCD(authAmount[6], true, 8);
+                    amounfSign6 = Utility.StringToBCD(authAmount[6], true, 8);
                 if (authAmount.Length > 7)
-                    amounfSign7 = global::Infrastructure.Utility.StringToBCD(authAmount[7], true, 8);
+                    amounfSign7 = Utility.StringToBCD(authAmount[7], true, 8);
                 if (authAmount.Length > 8)
-                    amounfSign8 = global::Infrastructure.Utility.StringToBCD(authAmount[8], true, 8);
+                    amounfSign8 = Utility.StringToBCD(authAmount[8], true, 8);
                 if (authAmount.Length > 9)
-                    amounfSign9 = global::Infrastructure.Utility.StringToBCD(authAmount[9], true, 8);
+                    amounfSign9 = Utility.StringToBCD(authAmount[9], true, 8);
                 tipAmount = new Byte[8];
                 feeAmount = new Byte[8];
                 authId = System.Text.Encoding.ASCII.GetBytes(authorizationId);
@@ -530,24 +530,24 @@ namespace Telbebex.Pc2Pos
                 req1[0] = 0x02;
                 if (strPrnList == "0")
                 {
-                    Byte[] len1 = global::Infrastructure.Utility.StringToBCD("39", true, 2);
-                    System.Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] len1 = Utility.StringToBCD("39", true, 2);
+                    Array.Copy(len1, 0, req1, 1, 2);
                 }
                 else
                 {
                     reqLength = 39 + strPrnList.Length + 4;
-                    Byte[] len1 = global::Infrastructure.Utility.StringToBCD(reqLength.ToString(), true, 2);
-                    System.Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] len1 = Utility.StringToBCD(reqLength.ToString(), true, 2);
+                    Array.Copy(len1, 0, req1, 1, 2);
                 }
                 req1[3] = 0x91;
                 req1[4] = 0x00;
                 req1[5] = 0x03; //Id-msgType
                 req1[6] = 0x04; //Id-ReqAmount 04
                 req1[7] = 0x02; //lenRes
-                System.Array.Copy(totalAmount, 0, req1, 8, 8);
-                System.Array.Copy(tipAmount, 0, req1, 16, 8);
-                System.Array.Copy(feeAmount, 0, req1, 24, 8);
-                System.Array.Copy(authId, 0, req1, 35, 6);
+                Array.Copy(totalAmount, 0, req1, 8, 8);
+                Array.Copy(tipAmount, 0, req1, 16, 8);
+                Array.Copy(feeAmount, 0, req1, 24, 8);
+                Array.Copy(authId, 0, req1, 35, 6);
                 if (strPrnList == "0")
                 {
                     req1[41] = 0x00;
@@ -562,47 +562,47 @@ namespace Telbebex.Pc2Pos
                     string zeros = new System.Text.StringBuilder(prnListLength.Length * (3 - prnListLength.Length)).Insert(0, "0", 3 - prnListLength.Length).ToString();
                     prnListLength = zeros + prnListLength;
                     Byte[] prnListLen = System.Text.Encoding.ASCII.GetBytes(prnListLength);
-                    System.Array.Copy(prnListLen, 0, req1, reqLength, 3);
+                    Array.Copy(prnListLen, 0, req1, reqLength, 3);
                     reqLength = reqLength + 3;
-                    System.Array.Copy(prnListB, 0, req1, reqLength, prnListB.Length);
+                    Array.Copy(prnListB, 0, req1, reqLength, prnListB.Length);
                     reqLength = reqLength + strPrnList.Length;
                     req1[reqLength++] = 0x00;
                 }
-                System.Array.Copy(reqAmount, 0, req1, reqLength, 8);
+                Array.Copy(reqAmount, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign1, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign1, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign2, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign2, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign3, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign3, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign4, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign4, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign5, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign5, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign6, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign6, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign7, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign7, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign8, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign8, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                System.Array.Copy(amounfSign9, 0, req1, reqLength, 8);
+                Array.Copy(amounfSign9, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
                 req1[reqLength++] = 0x03;
-                System.Array.Copy(req1, 1, lrcValidat, 0, req1.Length - 2);
-                req1[reqLength] = global::Infrastructure.Utility.GetLRC(lrcValidat);
+                Array.Copy(req1, 1, lrcValidat, 0, req1.Length - 2);
+                req1[reqLength] = Utility.GetLRC(lrcValidat);
             }
 
             try
             {
                 Byte[] reqSpecifiedLength = new Byte[reqLength + 1];
-                System.Array.Copy(req1, 0, reqSpecifiedLength, 0, reqLength + 1);
+                Array.Copy(req1, 0, reqSpecifiedLength, 0, reqLength + 1);
                 _logHelper.ErrorFormat("9999");
                 Send(handler, reqSpecifiedLength);
                 _logHelper.DebugFormat("Method : SendMessage0x91 After Call - TxtGuid: \"{0}\", {1}AuthId: \"{2}\", {3}message: \"{4}\"",
                                                         Transaction.TransactionUniqueId, Environment.NewLine,
                                                         Transaction.AuthorizationId, Environment.NewLine,
-                                                        global::Infrastructure.Utility.hexString(req1));
+                                                        req1.hexString());
                 _logHelper.InfoFormat("Message0x91 Sent.Txn Guid: \"{0}\",{1}amount: \"{2}\"",
                                         Transaction.TransactionUniqueId, Environment.NewLine,
                                         amount);
@@ -623,7 +623,7 @@ namespace Telbebex.Pc2Pos
             if (!_continueWaiting)
                 return;
             _logHelper.DebugFormat("Method : ReceiveMessage0x92 Before Call - msg: \"{0}\"",
-                                                        global::Infrastructure.Utility.hexString(msg));
+                                                        msg.hexString());
             bool ValidateResult = false;
             string PAN = string.Empty;
             string strResCode = string.Empty;
@@ -670,11 +670,11 @@ namespace Telbebex.Pc2Pos
                                             Transaction.TransactionUniqueId, Environment.NewLine,
                                             PAN.GetMasked(), Environment.NewLine,
                                             Transaction.AuthorizationId, Environment.NewLine,
-                                            global::Infrastructure.Utility.hexString(msg));
+                                            msg.hexString());
 
                     _logHelper.InfoFormat("Message0x92 Received. Txn Guid: \"{0}\",{1}message : \"{2}\",{3}PaidAmount: \"{4}\",{5}PAN: \"{6}\",{7}ResponseCode: \"{8}\",{9}ResponseMsg: \"{10}\",{11}TraceNumber: \"{12}\",{13}SerialId: \"{14}\",{15}TerminalId: \"{16}\"",
                                             Transaction.TransactionUniqueId, Environment.NewLine,
-                                            global::Infrastructure.Utility.hexString(msg), Environment.NewLine,
+                                            msg.hexString(), Environment.NewLine,
                                             Transaction.PaidAmount, Environment.NewLine,
                                             PAN.GetMasked(), Environment.NewLine,
                                             strResCode, Environment.NewLine,
@@ -695,7 +695,7 @@ namespace Telbebex.Pc2Pos
             SendMsg(MessageState.MsgNak);
             _logHelper.DebugFormat("Message0x92 MsgNak.  Txn Guid: \"{0}\",{1}Unvalid Msg problem : \"{2}\"",
                      Transaction.TransactionUniqueId, Environment.NewLine,
-                     global::Infrastructure.Utility.hexString(msg));
+                     msg.hexString());
 
         }
         #endregion
@@ -724,11 +724,11 @@ namespace Telbebex.Pc2Pos
             try
             {
                 Send(handler, message);
-                _logHelper.DebugFormat("Method : SendMsg After Call - msg: \"{0}\"", global::Infrastructure.Utility.hexString(message));
+                _logHelper.DebugFormat("Method : SendMsg After Call - msg: \"{0}\"", message.hexString());
             }
             catch (Exception ex)
             {
-                _logHelper.ErrorFormat("Method : SendMsg : Error occured.  msg: \"{0}\",{1}, message: \"{2}\"", global::Infrastructure.Utility.hexString(message), Environment.NewLine,
+                _logHelper.ErrorFormat("Method : SendMsg : Error occured.  msg: \"{0}\",{1}, message: \"{2}\"", message.hexString(), Environment.NewLine,
                       ex.InnerException);
             }
         }
@@ -1014,7 +1014,7 @@ namespace Telbebex.Pc2Pos
                 try
                 {
                     _logHelper.DebugFormat("Method : DataReceivedHandler.{0}RawMsg: \"{1}\"",
-                                                        Environment.NewLine, global::Infrastructure.Utility.hexString(state.Buffer));
+                                                        Environment.NewLine, state.Buffer.hexString());
 
                     Byte[] tempBytes = new Byte[bytesRead];
                     Array.Copy(state.Buffer, tempBytes, bytesRead);

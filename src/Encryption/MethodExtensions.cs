@@ -1,4 +1,3 @@
-using Telbebex.Pc2Pos.Encryption;
 using System.Configuration;
 using System.Web;
 

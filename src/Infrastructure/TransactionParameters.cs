@@ -1,7 +1,5 @@
 using System;
 
-using Telbebex.Pc2Pos.Infrastructure;
-
 namespace Telbebex.Pc2Pos.Infrastructure
 {
    public class TransactionParameters
