@@ -518,16 +518,15 @@ namespace Telbebex.Pc2Pos
         {
             _logHelper.DebugFormat(@"Method : SendMessage0x91 Before Call - Txn Guid: ""{0}"",{1}amount: ""{2}"" ,{3}authorizationId : ""{4}""", Transaction.TransactionUniqueId, Environment.NewLine, amount, Environment.NewLine, authorizationId);
 
-            byte[] d = new byte[8];
-            byte[] e = new byte[8];
-            byte[] i = new byte[8];
-            byte[] l = new byte[8];
-            byte[] o = new byte[8];
-            byte[] r = new byte[8];
-            byte[] s = new byte[8];
-            byte[] x = new byte[8];
-            byte[] y = new byte[8];
-            byte[] ar = new byte[8];
+            byte[] share1 = new byte[8];
+            byte[] share2 = new byte[8];
+            byte[] share3 = new byte[8];
+            byte[] share4 = new byte[8];
+            byte[] share5 = new byte[8];
+            byte[] share6 = new byte[8];
+            byte[] share7 = new byte[8];
+            byte[] share8 = new byte[8];
+            byte[] share9 = new byte[8];
             byte[] Final;
             //message length
             int messageIndex = 0;
@@ -546,17 +545,17 @@ namespace Telbebex.Pc2Pos
                 byte[] am3 = new byte[8];
                 byte[] AuthNum = Encoding.ASCII.GetBytes(authorizationId);
                 Final = new byte[1044];
-                // sendByte covers Final from index 1 onward, so the LRC input skips STX. It also
+                // lrcPart covers Final from index 1 onward, so the LRC input skips STX. It also
                 // includes the zero tail of the buffer beyond the real message.
-                var sendByte = new byte[Final.Length - 2];
+                var lrcPart = new byte[Final.Length - 2];
 
                 Final[0] = 0x02;
                 // CreatePrintMessage returns "0" when there is nothing to print, and then the
                 // length field is the fixed 39.
                 if (strPrnList == "0")
                 {
-                    var NSPC = Utility.StringToBCD("39", true, 2);
-                    Array.Copy(NSPC, 0, Final, 1, 2);
+                    var lengthField = Utility.StringToBCD("39", true, 2);
+                    Array.Copy(lengthField, 0, Final, 1, 2);
                 }
                 else
                 {
@@ -564,8 +563,8 @@ namespace Telbebex.Pc2Pos
                     // length digits, and one more. Example: 20 print characters give 39+20+4=63,
                     // BCD-encoded as "63".
                     messageIndex = 39 + strPrnList.Length + 4;
-                    var NSPC = Utility.StringToBCD(messageIndex.ToString(), true, 2);
-                    Array.Copy(NSPC, 0, Final, 1, 2);
+                    var lengthField = Utility.StringToBCD(messageIndex.ToString(), true, 2);
+                    Array.Copy(lengthField, 0, Final, 1, 2);
 
                 }
 
@@ -613,8 +612,8 @@ namespace Telbebex.Pc2Pos
                     Final[messageIndex++] = 0x00;
                     Final[messageIndex++] = 0x03;
                 }
-                Array.Copy(Final, 1, sendByte, 0, Final.Length - 2);
-                Final[messageIndex] = Utility.GetLRC(sendByte);
+                Array.Copy(Final, 1, lrcPart, 0, Final.Length - 2);
+                Final[messageIndex] = Utility.GetLRC(lrcPart);
             }
             else
             {
@@ -625,37 +624,37 @@ namespace Telbebex.Pc2Pos
                 byte[] am10 = Utility.StringToBCD(amArr[amArr.Length - 1], true, 8);
                 var amList = new List<string>(amArr);
                 // Drops the total, so amArr now holds only the shares. Share 0 goes to am1 and
-                // shares 1..9 go to d..y, so at most 10 shares are sent and any beyond that are
-                // ignored.
+                // shares 1..9 go to share1..share9, so at most 10 shares are sent and any beyond
+                // that are ignored.
                 amList.RemoveAt(amArr.Length - 1);
                 amArr = amList.ToArray();
-                if (amArr.Length > 1) d = Utility.StringToBCD(amArr[1], true, 8);
-                if (amArr.Length > 2) e = Utility.StringToBCD(amArr[2], true, 8);
-                if (amArr.Length > 3) i = Utility.StringToBCD(amArr[3], true, 8);
-                if (amArr.Length > 4) l = Utility.StringToBCD(amArr[4], true, 8);
-                if (amArr.Length > 5) o = Utility.StringToBCD(amArr[5], true, 8);
-                if (amArr.Length > 6) r = Utility.StringToBCD(amArr[6], true, 8);
-                if (amArr.Length > 7) s = Utility.StringToBCD(amArr[7], true, 8);
-                if (amArr.Length > 8) x = Utility.StringToBCD(amArr[8], true, 8);
-                if (amArr.Length > 9) y = Utility.StringToBCD(amArr[9], true, 8);
+                if (amArr.Length > 1) share1 = Utility.StringToBCD(amArr[1], true, 8);
+                if (amArr.Length > 2) share2 = Utility.StringToBCD(amArr[2], true, 8);
+                if (amArr.Length > 3) share3 = Utility.StringToBCD(amArr[3], true, 8);
+                if (amArr.Length > 4) share4 = Utility.StringToBCD(amArr[4], true, 8);
+                if (amArr.Length > 5) share5 = Utility.StringToBCD(amArr[5], true, 8);
+                if (amArr.Length > 6) share6 = Utility.StringToBCD(amArr[6], true, 8);
+                if (amArr.Length > 7) share7 = Utility.StringToBCD(amArr[7], true, 8);
+                if (amArr.Length > 8) share8 = Utility.StringToBCD(amArr[8], true, 8);
+                if (amArr.Length > 9) share9 = Utility.StringToBCD(amArr[9], true, 8);
 
                 byte[] am2 = new byte[8];
                 byte[] am3 = new byte[8];
                 byte[] AuthNum = Encoding.ASCII.GetBytes(authorizationId);
                 Final = new byte[1044];
-                var sendByte = new byte[Final.Length - 2];
+                var lrcPart = new byte[Final.Length - 2];
 
                 Final[0] = 0x02;
                 if (strPrnList == "0")
                 {
-                    var NSPC = Utility.StringToBCD("39", true, 2);
-                    Array.Copy(NSPC, 0, Final, 1, 2);
+                    var lengthField = Utility.StringToBCD("39", true, 2);
+                    Array.Copy(lengthField, 0, Final, 1, 2);
                 }
                 else
                 {
                     messageIndex = 39 + strPrnList.Length + 4;
-                    var NSPC = Utility.StringToBCD(messageIndex.ToString(), true, 2);
-                    Array.Copy(NSPC, 0, Final, 1, 2);
+                    var lengthField = Utility.StringToBCD(messageIndex.ToString(), true, 2);
+                    Array.Copy(lengthField, 0, Final, 1, 2);
 
                 }
 
@@ -696,29 +695,29 @@ namespace Telbebex.Pc2Pos
                 // Without print data the shares occupy 42..121, 0x03 is at 122 and the LRC at 123.
                 Array.Copy(am1, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(d, 0, Final, messageIndex, 8);
+                Array.Copy(share1, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(e, 0, Final, messageIndex, 8);
+                Array.Copy(share2, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(i, 0, Final, messageIndex, 8);
+                Array.Copy(share3, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(l, 0, Final, messageIndex, 8);
+                Array.Copy(share4, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(o, 0, Final, messageIndex, 8);
+                Array.Copy(share5, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(r, 0, Final, messageIndex, 8);
+                Array.Copy(share6, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(s, 0, Final, messageIndex, 8);
+                Array.Copy(share7, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(x, 0, Final, messageIndex, 8);
+                Array.Copy(share8, 0, Final, messageIndex, 8);
                 messageIndex += 8;
-                Array.Copy(y, 0, Final, messageIndex, 8);
+                Array.Copy(share9, 0, Final, messageIndex, 8);
                 messageIndex += 8;
 
 
                 Final[messageIndex++] = 0x03;
-                Array.Copy(Final, 1, sendByte, 0, Final.Length - 2);
-                Final[messageIndex] = Utility.GetLRC(sendByte);
+                Array.Copy(Final, 1, lrcPart, 0, Final.Length - 2);
+                Final[messageIndex] = Utility.GetLRC(lrcPart);
             }
 
             try

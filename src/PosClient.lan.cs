@@ -419,22 +419,22 @@ namespace Telbebex.Pc2Pos
                                     amount, Environment.NewLine,
                                     authorizationId);
             //Build request 
-            Byte[] amounfSign1 = new Byte[8];
-            Byte[] amounfSign2 = new Byte[8];
-            Byte[] amounfSign3 = new Byte[8];
-            Byte[] amounfSign4 = new Byte[8];
-            Byte[] amounfSign5 = new Byte[8];
-            Byte[] amounfSign6 = new Byte[8];
-            Byte[] amounfSign7 = new Byte[8];
-            Byte[] amounfSign8 = new Byte[8];
-            Byte[] amounfSign9 = new Byte[8];
+            Byte[] share1 = new Byte[8];
+            Byte[] share2 = new Byte[8];
+            Byte[] share3 = new Byte[8];
+            Byte[] share4 = new Byte[8];
+            Byte[] share5 = new Byte[8];
+            Byte[] share6 = new Byte[8];
+            Byte[] share7 = new Byte[8];
+            Byte[] share8 = new Byte[8];
+            Byte[] share9 = new Byte[8];
             Byte[] totalAmount = new Byte[8];
             Byte[] reqAmount;
             Byte[] tipAmount;
             Byte[] feeAmount;
             Byte[] authId;
             Byte[] req1;
-            Byte[] lrcValidat;
+            Byte[] lrcPart;
             int reqLength = 0;
             string[] authAmount = amount.Split(',');
             string strPrnList = Common.CreatePrintMessage(printList);
@@ -448,18 +448,18 @@ namespace Telbebex.Pc2Pos
                 feeAmount = new Byte[8];
                 authId = System.Text.Encoding.ASCII.GetBytes(authorizationId);
                 req1 = new Byte[1044];
-                lrcValidat = new Byte[req1.Length - 2];
+                lrcPart = new Byte[req1.Length - 2];
                 req1[0] = 0x02;
                 if (strPrnList == "0")
                 {
-                    Byte[] len1 = Utility.StringToBCD("39", true, 2);
-                    Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] lengthField = Utility.StringToBCD("39", true, 2);
+                    Array.Copy(lengthField, 0, req1, 1, 2);
                 }
                 else
                 {
                     reqLength = 39 + strPrnList.Length + 4;
-                    Byte[] len1 = Utility.StringToBCD(reqLength.ToString(), true, 2);
-                    Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] lengthField = Utility.StringToBCD(reqLength.ToString(), true, 2);
+                    Array.Copy(lengthField, 0, req1, 1, 2);
                 }
                 req1[3] = 0x91;
                 req1[4] = 0x00;
@@ -492,8 +492,8 @@ namespace Telbebex.Pc2Pos
                     req1[reqLength++] = 0x00;
                     req1[reqLength++] = 0x03;
                 }
-                Array.Copy(req1, 1, lrcValidat, 0, req1.Length - 2);
-                req1[reqLength] = Utility.GetLRC(lrcValidat);
+                Array.Copy(req1, 1, lrcPart, 0, req1.Length - 2);
+                req1[reqLength] = Utility.GetLRC(lrcPart);
                 _logHelper.ErrorFormat("8888");
             }
             else
@@ -505,39 +505,39 @@ namespace Telbebex.Pc2Pos
                 amt.RemoveAt(authAmount.Length - 1);
                 authAmount = amt.ToArray();
                 if (authAmount.Length > 1)
-                    amounfSign1 = Utility.StringToBCD(authAmount[1], true, 8);
+                    share1 = Utility.StringToBCD(authAmount[1], true, 8);
                 if (authAmount.Length > 2)
-                    amounfSign2 = Utility.StringToBCD(authAmount[2], true, 8);
+                    share2 = Utility.StringToBCD(authAmount[2], true, 8);
                 if (authAmount.Length > 3)
-                    amounfSign3 = Utility.StringToBCD(authAmount[3], true, 8);
+                    share3 = Utility.StringToBCD(authAmount[3], true, 8);
                 if (authAmount.Length > 4)
-                    amounfSign4 = Utility.StringToBCD(authAmount[4], true, 8);
+                    share4 = Utility.StringToBCD(authAmount[4], true, 8);
                 if (authAmount.Length > 5)
-                    amounfSign5 = Utility.StringToBCD(authAmount[5], true, 8);
+                    share5 = Utility.StringToBCD(authAmount[5], true, 8);
                 if (authAmount.Length > 6)
-                    amounfSign6 = Utility.StringToBCD(authAmount[6], true, 8);
+                    share6 = Utility.StringToBCD(authAmount[6], true, 8);
                 if (authAmount.Length > 7)
-                    amounfSign7 = Utility.StringToBCD(authAmount[7], true, 8);
+                    share7 = Utility.StringToBCD(authAmount[7], true, 8);
                 if (authAmount.Length > 8)
-                    amounfSign8 = Utility.StringToBCD(authAmount[8], true, 8);
+                    share8 = Utility.StringToBCD(authAmount[8], true, 8);
                 if (authAmount.Length > 9)
-                    amounfSign9 = Utility.StringToBCD(authAmount[9], true, 8);
+                    share9 = Utility.StringToBCD(authAmount[9], true, 8);
                 tipAmount = new Byte[8];
                 feeAmount = new Byte[8];
                 authId = System.Text.Encoding.ASCII.GetBytes(authorizationId);
                 req1 = new Byte[1044];
-                lrcValidat = new Byte[req1.Length - 2];
+                lrcPart = new Byte[req1.Length - 2];
                 req1[0] = 0x02;
                 if (strPrnList == "0")
                 {
-                    Byte[] len1 = Utility.StringToBCD("39", true, 2);
-                    Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] lengthField = Utility.StringToBCD("39", true, 2);
+                    Array.Copy(lengthField, 0, req1, 1, 2);
                 }
                 else
                 {
                     reqLength = 39 + strPrnList.Length + 4;
-                    Byte[] len1 = Utility.StringToBCD(reqLength.ToString(), true, 2);
-                    Array.Copy(len1, 0, req1, 1, 2);
+                    Byte[] lengthField = Utility.StringToBCD(reqLength.ToString(), true, 2);
+                    Array.Copy(lengthField, 0, req1, 1, 2);
                 }
                 req1[3] = 0x91;
                 req1[4] = 0x00;
@@ -570,27 +570,27 @@ namespace Telbebex.Pc2Pos
                 }
                 Array.Copy(reqAmount, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign1, 0, req1, reqLength, 8);
+                Array.Copy(share1, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign2, 0, req1, reqLength, 8);
+                Array.Copy(share2, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign3, 0, req1, reqLength, 8);
+                Array.Copy(share3, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign4, 0, req1, reqLength, 8);
+                Array.Copy(share4, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign5, 0, req1, reqLength, 8);
+                Array.Copy(share5, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign6, 0, req1, reqLength, 8);
+                Array.Copy(share6, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign7, 0, req1, reqLength, 8);
+                Array.Copy(share7, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign8, 0, req1, reqLength, 8);
+                Array.Copy(share8, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
-                Array.Copy(amounfSign9, 0, req1, reqLength, 8);
+                Array.Copy(share9, 0, req1, reqLength, 8);
                 reqLength = reqLength + 8;
                 req1[reqLength++] = 0x03;
-                Array.Copy(req1, 1, lrcValidat, 0, req1.Length - 2);
-                req1[reqLength] = Utility.GetLRC(lrcValidat);
+                Array.Copy(req1, 1, lrcPart, 0, req1.Length - 2);
+                req1[reqLength] = Utility.GetLRC(lrcPart);
             }
 
             try
