@@ -781,7 +781,7 @@ namespace Telbebex.Pc2Pos
                     Transaction.TraceNumber = traceNumber;
                     Transaction.SerialId = serialId;
                     Transaction.TerminalId = terminalID;
-                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:ss");
+                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:txnParameters");
                     _logHelper.DebugFormat(@"ReceiveMessage0x92 After Call, Txn Guid: ""{0}"",{1}PAN: ""{2}"",{3}AuthorizationId: ""{4}""{5}RawData: ""{6}""", Transaction.TransactionUniqueId, Environment.NewLine, Utility.GetMasked(pan), Environment.NewLine, Transaction.AuthorizationId, Environment.NewLine, msg.hexString());
                     _logHelper.InfoFormat(@"Message0x92 Received. Txn Guid: ""{0}"",{1}message : ""{2}"",{3}PaidAmount: ""{4}"",{5}PAN: ""{6}"",{7}ResponseCode: ""{8}"",{9}ResponseMsg: ""{10}"",{11}TraceNumber: ""{12}"",{13}SerialId: ""{14}"",{15}TerminalId: ""{16}""", Transaction.TransactionUniqueId, Environment.NewLine, msg.hexString(), Environment.NewLine, Transaction.PaidAmount, Environment.NewLine, Utility.GetMasked(pan), Environment.NewLine, responseCode, Environment.NewLine, responseMessage, Environment.NewLine, Transaction.TraceNumber,
                         Environment.NewLine, Transaction.SerialId, Environment.NewLine, Transaction.TerminalId);
@@ -836,11 +836,11 @@ namespace Telbebex.Pc2Pos
                 ErrorReceived(this, new ErrorReceivedEventArgs(authId, responseCode, Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount), termId));
             else if (_isBlockingTransaction)
             {
-                var ss = new TransactionParameters(authId);
-                ss.ResponseCode = responseCode;
-                ss.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
-                ss.TerminalId = termId;
-                _posResultEventArgs = new PosResultEventArgs(false, ss);
+                var txnParameters = new TransactionParameters(authId);
+                txnParameters.ResponseCode = responseCode;
+                txnParameters.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
+                txnParameters.TerminalId = termId;
+                _posResultEventArgs = new PosResultEventArgs(false, txnParameters);
             }
             Dispose();
         }
@@ -972,10 +972,10 @@ namespace Telbebex.Pc2Pos
         /// </summary>
         private PosResultEventArgs CreateErrorPosResultEventArgs(string responseCode)
         {
-            var ss = new TransactionParameters(_authorizationId);
-            ss.ResponseCode = responseCode;
-            ss.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
-            _posResultEventArgs = new PosResultEventArgs(false, ss);
+            var txnParameters = new TransactionParameters(_authorizationId);
+            txnParameters.ResponseCode = responseCode;
+            txnParameters.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
+            _posResultEventArgs = new PosResultEventArgs(false, txnParameters);
             return _posResultEventArgs;
 
         }
@@ -1149,11 +1149,11 @@ namespace Telbebex.Pc2Pos
             else if (_isBlockingTransaction)
             {
                 _endOfTimer = true;
-                var ss = new TransactionParameters(authId);
-                ss.ResponseCode = "68";
-                ss.ResponseDescription = Common.GetResponseMessage(Language, "68", Common.MinimumAmount);
-                ss.TerminalId = termId;
-                _posResultEventArgs = new PosResultEventArgs(false, ss);
+                var txnParameters = new TransactionParameters(authId);
+                txnParameters.ResponseCode = "68";
+                txnParameters.ResponseDescription = Common.GetResponseMessage(Language, "68", Common.MinimumAmount);
+                txnParameters.TerminalId = termId;
+                _posResultEventArgs = new PosResultEventArgs(false, txnParameters);
             }
         }
 

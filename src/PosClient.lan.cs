@@ -877,20 +877,20 @@ namespace Telbebex.Pc2Pos
                                                             terminalIdTemp));
             else if (_isBlockingTransaction)
             {
-                TransactionParameters t = new TransactionParameters(authIdTemp);
-                t.ResponseCode = responseCode;
-                t.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
-                t.TerminalId = terminalIdTemp;
-                _posResultEventArgs = new PosResultEventArgs(false, t);
+                TransactionParameters txnParameters = new TransactionParameters(authIdTemp);
+                txnParameters.ResponseCode = responseCode;
+                txnParameters.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
+                txnParameters.TerminalId = terminalIdTemp;
+                _posResultEventArgs = new PosResultEventArgs(false, txnParameters);
             }
             Dispose();
         }
         private PosResultEventArgs CreateErrorPosResultEventArgs(string responseCode)
         {
-            TransactionParameters t = new TransactionParameters(_authorizationId);
-            t.ResponseCode = responseCode;
-            t.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
-            _posResultEventArgs = new PosResultEventArgs(false, t);
+            TransactionParameters txnParameters = new TransactionParameters(_authorizationId);
+            txnParameters.ResponseCode = responseCode;
+            txnParameters.ResponseDescription = Common.GetResponseMessage(Language, responseCode, Common.MinimumAmount);
+            _posResultEventArgs = new PosResultEventArgs(false, txnParameters);
             return _posResultEventArgs;
         }
 
@@ -1179,11 +1179,11 @@ namespace Telbebex.Pc2Pos
             else if (_isBlockingTransaction)
             {
                 _endOfTimer = true;
-                TransactionParameters t = new TransactionParameters(authIdTemp);
-                t.ResponseCode = "68";
-                t.ResponseDescription = Common.GetResponseMessage(Language, "68", Common.MinimumAmount);
-                t.TerminalId = terminalIdTemp;
-                _posResultEventArgs = new PosResultEventArgs(false, t);
+                TransactionParameters txnParameters = new TransactionParameters(authIdTemp);
+                txnParameters.ResponseCode = "68";
+                txnParameters.ResponseDescription = Common.GetResponseMessage(Language, "68", Common.MinimumAmount);
+                txnParameters.TerminalId = terminalIdTemp;
+                _posResultEventArgs = new PosResultEventArgs(false, txnParameters);
             }
         }
 
