@@ -79,7 +79,7 @@ namespace Telbebex.Pc2Pos.Infrastructure
         /// Maps a two-character terminal response code to a message in English or, for any other
         /// language value, Persian. Unlisted codes, including null, fall to "Unknown Error".
         /// </summary>
-        public static string GetResponseMessage(ClientLanguage Language, string responseCode, int _MinimumAmount)
+        public static string GetResponseMessage(ClientLanguage Language, string responseCode, int minimumAmount)
         {
             switch (responseCode)
             {
@@ -93,7 +93,7 @@ namespace Telbebex.Pc2Pos.Infrastructure
                 case "02":
                     // Only this message uses the minimum amount argument, inserted in quotes, for
                     // example "Amount can not be less than "1000"".
-                    return Language == ClientLanguage.English ? string.Format("Amount can not be less than \"{0}\"", _MinimumAmount.ToString()) : string.Format("مبلغ تراکنش نمی تواند از \"{0}\" کوچکتر باشد", _MinimumAmount.ToString());
+                    return Language == ClientLanguage.English ? string.Format("Amount can not be less than \"{0}\"", minimumAmount.ToString()) : string.Format("مبلغ تراکنش نمی تواند از \"{0}\" کوچکتر باشد", minimumAmount.ToString());
                 case "12":
                     return Language == ClientLanguage.English ? "Invalid Transaction" : "تراکنش نامعتبر";
                 case "13":
@@ -251,9 +251,9 @@ namespace Telbebex.Pc2Pos.Infrastructure
         internal static string GetResponseCode(byte[] msg)
         {
             string response = string.Empty;
-            byte[] serial = new byte[2];
-            Array.Copy(msg, 5, serial, 0, 2);
-            response = Encoding.ASCII.GetString(serial);
+            byte[] responseArr = new byte[2];
+            Array.Copy(msg, 5, responseArr, 0, 2);
+            response = Encoding.ASCII.GetString(responseArr);
 
             return response;
         }

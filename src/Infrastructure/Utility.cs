@@ -135,17 +135,17 @@ namespace Infrastructure
         /// </summary>
         internal static string BCDToString2(byte[] b, int offset, int len, bool padLeft)
         {
-            StringBuilder instruct = new StringBuilder(len);
+            StringBuilder sb = new StringBuilder(len);
 
-            int instructCounter = (((len & 1) == 1) && padLeft) ? 1 : 0;
-            for (int commandCounter = instructCounter; commandCounter < (len + instructCounter); ++commandCounter)
+            int pad = (((len & 1) == 1) && padLeft) ? 1 : 0;
+            for (int i = pad; i < (len + pad); ++i)
             {
-                int extra = ((commandCounter & 1) == 1) ? 0 : 4;
-                char rightChar = (char)(((b[offset + (commandCounter >> 1)] >> extra) & 0xF) + '0');
-                instruct.Append(Char.ToUpper(rightChar));
+                int shift = ((i & 1) == 1) ? 0 : 4;
+                char c = (char)(((b[offset + (i >> 1)] >> shift) & 0xF) + '0');
+                sb.Append(Char.ToUpper(c));
             }
 
-            return instruct.ToString();
+            return sb.ToString();
         }
 
 
