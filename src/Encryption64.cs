@@ -46,10 +46,8 @@ namespace Telbebex.Pc2Pos
               DESCryptoServiceProvider des = new DESCryptoServiceProvider();
               MemoryStream ms = new MemoryStream();
               CheckKey(ref key);
-              byte[] rgbKey = HashKey(key, des.KeySize / 8);
-              byte[] rgbIV = HashKey(key, des.KeySize / 8);
-              des.Key = rgbKey;
-              des.IV = rgbIV;
+              des.Key = HashKey(key, des.KeySize / 8);
+              des.IV = HashKey(key, des.KeySize / 8);
               byte[] inputByteArray = Convert.FromBase64String(stringToDecrypt);
               using (CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(),
               CryptoStreamMode.Write))
@@ -57,8 +55,7 @@ namespace Telbebex.Pc2Pos
                   cs.Write(inputByteArray, 0, inputByteArray.Length);
                   cs.FlushFinalBlock();
 
-                  Encoding encoding = Encoding.UTF8;
-                  return encoding.GetString(ms.ToArray());
+                  return Encoding.UTF8.GetString(ms.ToArray());
               }
           }
           catch (Exception)

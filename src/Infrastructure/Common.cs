@@ -250,12 +250,9 @@ namespace Telbebex.Pc2Pos.Infrastructure
         /// </summary>
         internal static string GetResponseCode(byte[] msg)
         {
-            string response = string.Empty;
             byte[] responseArr = new byte[2];
             Array.Copy(msg, 5, responseArr, 0, 2);
-            response = Encoding.ASCII.GetString(responseArr);
-
-            return response;
+            return Encoding.ASCII.GetString(responseArr);
         }
 
         /// <summary>
@@ -263,12 +260,9 @@ namespace Telbebex.Pc2Pos.Infrastructure
         /// </summary>
         internal static string GetSerialId(byte[] msg)
         {
-            string serial = string.Empty;
             byte[] tSerial = new byte[3];
             Array.Copy(msg, 82, tSerial, 0, 3);
-            serial = Utility.BCDToString2(tSerial, 0, 6, true);
-
-            return serial;
+            return Utility.BCDToString2(tSerial, 0, 6, true);
         }
 
         /// <summary>
@@ -277,11 +271,9 @@ namespace Telbebex.Pc2Pos.Infrastructure
         /// </summary>
         internal static string GetTerminalID(byte[] msg)
         {
-            string tId = string.Empty;
             byte[] tIdArr = new byte[8];
             Array.Copy(msg, 71, tIdArr, 0, 8);
-            tId = Encoding.ASCII.GetString(tIdArr);
-            return tId;
+            return Encoding.ASCII.GetString(tIdArr);
         }
 
         /// <summary>
@@ -290,11 +282,9 @@ namespace Telbebex.Pc2Pos.Infrastructure
         /// </summary>
         internal static string GetAuthAmount(byte[] msg)
         {
-            string amount = string.Empty;
             byte[] amountArr = new byte[8];
             Array.Copy(msg, 33, amountArr, 0, 8);
-            amount = Utility.BCDToString2(amountArr, 0, 16, true).TrimStart('0');
-            return amount;
+            return Utility.BCDToString2(amountArr, 0, 16, true).TrimStart('0');
         }
 
         /// <summary>
@@ -302,11 +292,9 @@ namespace Telbebex.Pc2Pos.Infrastructure
         /// </summary>
         internal static string GetTraceNumber(byte[] msg)
         {
-            string traceNumber = string.Empty;
             byte[] traceNumberArr = new byte[6];
             Array.Copy(msg, 27, traceNumberArr, 0, 6);
-            traceNumber = Encoding.ASCII.GetString(traceNumberArr);
-            return traceNumber;
+            return Encoding.ASCII.GetString(traceNumberArr);
         }
 
         /// <summary>
