@@ -853,13 +853,13 @@ namespace Telbebex.Pc2Pos
                 case MessageState.MsgAck:
                     // ASCII ACK (0x06), EOT (0x04) and NAK (0x15). Any other state sends a single
                     // zero byte.
-                    msg = new byte[] { 6 };
+                    msg = new byte[] { (byte)MessageState.MsgAck };
                     break;
                 case MessageState.MsgEOT:
-                    msg = new byte[] { 4 };
+                    msg = new byte[] { (byte)MessageState.MsgEOT };
                     break;
                 case MessageState.MsgNak:
-                    msg = new byte[] { 0x15 };
+                    msg = new byte[] { (byte)MessageState.MsgNak };
                     break;
                 default:
                     msg = new byte[1];

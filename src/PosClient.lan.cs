@@ -740,15 +740,15 @@ namespace Telbebex.Pc2Pos
             {
                 case MessageState.MsgAck:
                     message = new Byte[1];
-                    message[0] = 0x06;
+                    message[0] = (byte)MessageState.MsgAck;
                     break;
                 case MessageState.MsgEOT:
                     message = new Byte[1];
-                    message[0] = 0x04;
+                    message[0] = (byte)MessageState.MsgEOT;
                     break;
                 case MessageState.MsgNak:
                     message = new Byte[1];
-                    message[0] = 0x15;
+                    message[0] = (byte)MessageState.MsgNak;
                     break;
 
                 default:
@@ -964,7 +964,7 @@ namespace Telbebex.Pc2Pos
                 // Create the state object.
                 StateObject state = new StateObject();
                 state.workSocket = handler;
-                handler.BeginReceive(state.Buffer, 0, 1024, 0,
+                handler.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None,
                     new AsyncCallback(ReadCallback), state);
             }
             catch (Exception ex)
@@ -1019,8 +1019,8 @@ namespace Telbebex.Pc2Pos
                     Byte[] tempBytes = new Byte[bytesRead];
                     Array.Copy(state.Buffer, tempBytes, bytesRead);
 
-                    if (state.Buffer[0] != 0x04)
-                        handler.BeginReceive(state.Buffer, 0, 1024, 0,
+                    if (state.Buffer[0] != (byte)MessageState.MsgEOT)
+                        handler.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None,
                         new AsyncCallback(ReadCallback), state);
 
                     if (bytesRead == 1)
@@ -1104,7 +1104,7 @@ namespace Telbebex.Pc2Pos
         {
             // Begin sending the data to the remote device.
             if (handler != null)
-                handler.BeginSend(byteData, 0, byteData.Length, 0,
+                handler.BeginSend(byteData, 0, byteData.Length, SocketFlags.None,
                     new AsyncCallback(SendCallback), handler);
         }
 

@@ -189,15 +189,15 @@ namespace Telbebex.Pc2Pos.Infrastructure
             switch (state)
             {
                 case MessageState.MsgAck:
-                    if ((rawMsg[0] != 0x06))
+                    if ((rawMsg[0] != (byte)MessageState.MsgAck))
                         return false;
                     return true;
                 case MessageState.MsgEOT:
-                    if ((rawMsg[0] != 0x04))
+                    if ((rawMsg[0] != (byte)MessageState.MsgEOT))
                         return false;
                     return true;
                 case MessageState.MsgNak:
-                    if ((rawMsg[0] != 0x15))
+                    if ((rawMsg[0] != (byte)MessageState.MsgNak))
                         return false;
                     return true;
                 case MessageState.State0x99:
