@@ -64,7 +64,6 @@ namespace Telbebex.Pc2Pos
         #endregion
 
         #region Properties
-        private string _portName;
 
         internal string PortName
         {
@@ -99,7 +98,6 @@ namespace Telbebex.Pc2Pos
                 }
             }
         }
-        private int port;
 
         private string _authorizationId;
         private static int _MinimumAmount;
@@ -109,10 +107,8 @@ namespace Telbebex.Pc2Pos
 
         private TransactionParameters _Transaction;
 
-        private ClientLanguage lang;
         internal ClientLanguage Language { get; set; }
 
-        private MediaType _MediaType;
         private static AccountType _AccountType;
 
         private MessageState State { get; set; }

@@ -902,9 +902,6 @@ namespace Telbebex.Pc2Pos
 
         internal bool StartListening()
         {
-            // Data buffer for incoming data.
-            byte[] bytes = new Byte[1024];
-
             try
             {
                 if (listener != null && listener.LocalEndPoint != null)
