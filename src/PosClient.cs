@@ -617,7 +617,7 @@ namespace Telbebex.Pc2Pos
                 // Shared payment: the last element (the total) goes in the first amount slot at 8.
                 // The individual shares follow after the print data.
                 byte[] am1 = Utility.StringToBCD(amArr[0], true, 8);
-                byte[] am10 = Utility.StringToBCD(amArr[amArr.Length - 1], true, 8);
+                byte[] totalAmount = Utility.StringToBCD(amArr[amArr.Length - 1], true, 8);
                 var amList = new List<string>(amArr);
                 // Drops the total, so amArr now holds only the shares. Share 0 goes to am1 and
                 // shares 1..9 go to share1..share9, so at most 10 shares are sent and any beyond
@@ -659,7 +659,7 @@ namespace Telbebex.Pc2Pos
                 Final[5] = 0x03;
                 Final[6] = 0x04;
                 Final[7] = 0x02;
-                Array.Copy(am10, 0, Final, 8, 8);
+                Array.Copy(totalAmount, 0, Final, 8, 8);
                 Array.Copy(am2, 0, Final, 16, 8);
                 Array.Copy(am3, 0, Final, 24, 8);
                 Array.Copy(AuthNum, 0, Final, 35, 6);
