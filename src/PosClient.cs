@@ -777,7 +777,7 @@ namespace Telbebex.Pc2Pos
                     Transaction.TraceNumber = traceNumber;
                     Transaction.SerialId = serialId;
                     Transaction.TerminalId = terminalID;
-                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:txnParameters");
+                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:ss");
                     _logHelper.DebugFormat(@"ReceiveMessage0x92 After Call, Txn Guid: ""{0}"",{1}PAN: ""{2}"",{3}AuthorizationId: ""{4}""{5}RawData: ""{6}""", Transaction.TransactionUniqueId, Environment.NewLine, Utility.GetMasked(pan), Environment.NewLine, Transaction.AuthorizationId, Environment.NewLine, msg.hexString());
                     _logHelper.InfoFormat(@"Message0x92 Received. Txn Guid: ""{0}"",{1}message : ""{2}"",{3}PaidAmount: ""{4}"",{5}PAN: ""{6}"",{7}ResponseCode: ""{8}"",{9}ResponseMsg: ""{10}"",{11}TraceNumber: ""{12}"",{13}SerialId: ""{14}"",{15}TerminalId: ""{16}""", Transaction.TransactionUniqueId, Environment.NewLine, msg.hexString(), Environment.NewLine, Transaction.PaidAmount, Environment.NewLine, Utility.GetMasked(pan), Environment.NewLine, responseCode, Environment.NewLine, responseMessage, Environment.NewLine, Transaction.TraceNumber,
                         Environment.NewLine, Transaction.SerialId, Environment.NewLine, Transaction.TerminalId);
